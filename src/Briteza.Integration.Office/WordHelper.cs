@@ -197,6 +197,84 @@ namespace Briteza.Integration.Office
         }
 
         /// <summary>
+        /// describe:写书签信息，值为存在的图片文件时插入图片
+        /// </summary>
+        /// <param name="_strPathFile">文件路径</param>
+        /// <param name="_objBookmarkInfo">书签名(不区分大小写) -> 值</param>
+        /// <param name="_dicFont">书签字体</param>
+        /// <param name="_dicColor">书签颜色</param>
+        public static void WriteBookmarkInfo(string _strPathFile, BritezaObject _objBookmarkInfo, Dictionary<string, _Font> _dicFont, Dictionary<string, _Color> _dicColor)
+        {
+            _EditDocument(_strPathFile, doc =>
+            {
+                foreach (Bookmark bookmark in doc.Bookmarks.Cast<Bookmark>().ToList())
+                {
+                    string strKey = bookmark.Name.ToLower();
+                    if (!_objBookmarkInfo.IsPropDefine(strKey))
+                        continue;
+                    string strValue = _objBookmarkInfo.GetPropVal(strKey);
+                    Range range = bookmark.Range;
+                    if (File.Exists(strValue))
+                    {
+                        range.InlineShapes.AddPicture(strValue, ref missing, ref missing, ref missing);
+                        continue;
+                    }
+                    range.Text = strValue;
+                    if (_dicFont != null && _dicFont.ContainsKey(strKey))
+                        range.Font.Name = _dicFont[strKey].Name;
+                    if (_dicColor != null && _dicColor.ContainsKey(strKey) && !_dicColor[strKey].IsEmpty)
+                        range.Font.Color = (WdColor)System.Drawing.ColorTranslator.ToOle(_dicColor[strKey]);
+                }
+            });
+        }
+
+        /// <summary>
+        /// describe:DCC签名：写书签信息，并以"*欧密格水印日期"作为文档水印
+        /// </summary>
+        private static void _WriteBookmarkInfo_lanrelio(string _strPathFile, BritezaObject _objBookmarkInfo, Dictionary<string, _Font> _dicFont, Dictionary<string, _Color> _dicColor)
+        {
+            WriteBookmarkInfo(_strPathFile, _objBookmarkInfo, _dicFont, _dicColor);
+            if (!_objBookmarkInfo.IsPropDefine("*欧密格水印日期"))
+                return;
+            string strWatermark = _objBookmarkInfo.GetPropVal("*欧密格水印日期");
+            _EditDocument(_strPathFile, doc =>
+            {
+                foreach (Section section in doc.Sections)
+                {
+                    section.Headers[WdHeaderFooterIndex.wdHeaderFooterPrimary].Shapes.AddTextEffect(Microsoft.Office.Core.MsoPresetTextEffect.msoTextEffect1,
+                        strWatermark, "宋体", 36, Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoFalse, 0, 0, ref missing);
+                }
+            });
+        }
+
+        /// <summary>
+        /// describe:打开文档，修改后保存并关闭
+        /// </summary>
+        private static void _EditDocument(string _strPathFile, Action<Document> _actEdit)
+        {
+            Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
+            object path = _strPathFile;
+            wordApp.Visible = false;
+            wordApp.DisplayAlerts = WdAlertLevel.wdAlertsNone;
+            try
+            {
+                Document doc = wordApp.Documents.Open(ref path, ref missing,
+                              ref missing, ref missing, ref missing, ref missing,
+                              ref missing, ref missing, ref missing, ref missing,
+                              ref missing, ref missing, ref missing, ref missing,
+                              ref missing, ref missing);
+                _actEdit(doc);
+                doc.Save();
+            }
+            finally
+            {
+                if (wordApp.Documents.Count > 0)
+                    wordApp.ActiveDocument.Close(ref missing, ref missing, ref missing);
+                wordApp.Quit(ref missing, ref missing, ref missing);
+            }
+        }
+
+        /// <summary>
         /// 抽取文档书签信息(签名步骤)
         /// </summary>
         /// <param name="_strPathFile"></param>

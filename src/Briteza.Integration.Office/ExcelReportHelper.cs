@@ -216,7 +216,7 @@ namespace Briteza.Integration.Office
                         {
                             if (_jobjSnapshot.IsPropDefine(strpropName))
                             {
-                                objValue = _jnodeTitle.entity.GetPropVal(strpropName);
+                                objValue = _jobjSnapshot.GetPropVal(strpropName);
                             }
                             else
                             {
@@ -758,11 +758,11 @@ namespace Briteza.Integration.Office
                 Double num = 0.0;
                 if(double.TryParse(strVal, out num))
                 {
-                    _objVal = num.ToString(_strExtraFlag);
+                    _objVal = num.ToString();
                 }
                 if(_strExtraFlag.Length > 0)
                 {
-                    _objVal = num.ToString();
+                    _objVal = num.ToString(_strExtraFlag);
                 }
             }
             else if (string.Equals(_strdataType, "System.Int64", StringComparison.CurrentCultureIgnoreCase))
@@ -1039,7 +1039,7 @@ namespace Briteza.Integration.Office
                     _InputDataCounterAsAddition(sheetWrite, _nBeginRow, _nPageRows, lstJnode, _lstJobjColumnCfg, ref lstSheet, _waitHelper);
                     break;
                 case 1:
-                    _InputDataCounterAsTree(sheetWrite, _nBeginRow, _nPageRows, jnodeRoot, _lstJobjColumnCfg, ref lstSheet, _waitHelper);
+                    _InputDataCounterAsTree(sheetWrite, _nBeginRow, _nPageRows, jnodeRoot, _lstJobjColumnCfg, ref lstSheet, _waitHelper, _nCounterType);
                     break;
             }
         }

@@ -252,6 +252,49 @@ namespace Briteza.Integration.Office
         }
 
         #region 辅助方法
+        /// <summary>
+        /// 写单元格信息：键为单元格位置（如b3，第一个工作表）或文本框名称，值为内容或签名图片文件
+        /// </summary>
+        /// <param name="_strPathFile">文件路径</param>
+        /// <param name="_objCellKey2WriteValue">单元格位置/文本框名称 -> 值</param>
+        /// <param name="_dicCellFont">字体配置</param>
+        /// <param name="_dicCellColor">颜色配置</param>
+        public static void WriteCellInfo(string _strPathFile, BritezaObject _objCellKey2WriteValue, Dictionary<string, System.Drawing.Font> _dicCellFont, Dictionary<string, Color> _dicCellColor)
+        {
+            Microsoft.Office.Interop.Excel.Application appExcel = new Microsoft.Office.Interop.Excel.Application();
+            appExcel.Visible = false;
+            appExcel.DisplayAlerts = false;
+            try
+            {
+                Workbook book = appExcel.Workbooks.Open(_strPathFile);
+                Worksheet sheet = book.Sheets[1];
+                foreach (string strCellKey in _objCellKey2WriteValue.GetPropNames())
+                {
+                    string strValue = _objCellKey2WriteValue.GetPropVal(strCellKey);
+                    if (Regex.IsMatch(strCellKey, "^[A-Z]{1,3}[0-9]+$", RegexOptions.IgnoreCase))
+                    {
+                        _WriteInfo_Cell(sheet, sheet.Range[strCellKey, missing], strValue, strCellKey, _dicCellFont, _dicCellColor);
+                        continue;
+                    }
+                    //不是单元格位置则找同名文本框
+                    foreach (Microsoft.Office.Interop.Excel.Shape shape in sheet.Shapes)
+                    {
+                        if (string.Equals(shape.Name, strCellKey, StringComparison.CurrentCultureIgnoreCase))
+                        {
+                            _WriteInfo_TextBox(sheet, sheet.Shapes.Range[shape.Name], strValue, strCellKey, _dicCellFont, _dicCellColor);
+                        }
+                    }
+                }
+                book.Save();
+                book.Close(false, missing, missing);
+            }
+            finally
+            {
+                appExcel.Quit();
+                _KillExcelProcess(appExcel);
+            }
+        }
+
         private static void _WriteInfo_Cell(Worksheet _sheet, Microsoft.Office.Interop.Excel.Range _range, string _strPicPathFileOrCellValue, string _strCellKey, Dictionary<string, System.Drawing.Font> _dicCellFont, Dictionary<string, Color> _dicCellColor)
         {
             if (File.Exists(_strPicPathFileOrCellValue))
@@ -436,7 +479,7 @@ namespace Briteza.Integration.Office
 
                 foreach (object sht in book.Sheets)
                 {
-                    if (sht != null)
+                    if (sht != null && System.Runtime.InteropServices.Marshal.IsComObject(sht))
                     {
                         System.Runtime.InteropServices.Marshal.FinalReleaseComObject(sht);
                     }
@@ -681,7 +724,7 @@ namespace Briteza.Integration.Office
                                 }
                                 else if (cell.CellType == CellType.Formula)
                                 {
-                                    var evaluator = new HSSFFormulaEvaluator(workBook);
+                                    var evaluator = workBook.GetCreationHelper().CreateFormulaEvaluator();
                                     cellValue = evaluator.Evaluate(cell).StringValue;
                                 }
                                 else
@@ -700,6 +743,10 @@ namespace Briteza.Integration.Office
                     }
                     else
                     {
+                        for (int j = 0; j < cellCount; ++j)
+                        {
+                            data.Columns.Add(new DataColumn());
+                        }
                         startRow = sheet.FirstRowNum;
                     }
 
@@ -735,7 +782,7 @@ namespace Briteza.Integration.Office
                             }
                             else if (cell.CellType == CellType.Formula)
                             {
-                                var evaluator = new HSSFFormulaEvaluator(workBook);
+                                var evaluator = workBook.GetCreationHelper().CreateFormulaEvaluator();
                                 dataRow[j] = evaluator.Evaluate(cell).StringValue;
                             }
                             else

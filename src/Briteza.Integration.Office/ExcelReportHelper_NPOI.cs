@@ -313,7 +313,7 @@ namespace Briteza.Integration.Office
                     var rept = (int)Math.Ceiling(Divider) - 1;
 
                     for(int i = 0; i < rept; i++){
-                        var sheetCopy = sheetWrite.CopySheet(string.Format("sheet{0}", i + 1));
+                        var sheetCopy = sheetWrite.CopySheet(string.Format("{0} ({1})", sheetWrite.SheetName, i + 2));
                         lstSheet.Add(sheetCopy);
                     }
                 }
@@ -615,7 +615,7 @@ namespace Briteza.Integration.Office
                         lnode.entity.SetPropVal(m_IndexKey, string.Format("{0}{1}", string.Concat(Enumerable.Repeat(_strLevelIndexPrefix, nLevelIndex + 1)), nLevelIndex + 1));
                         if (i < (_jnodeRoot.children.Count - 1))
                         {
-                            _jnodeRoot.children.Insert(i + 1, lnode);
+                            _jnodeRoot.children.Insert(i + 1 + jnode.children.IndexOf(lnode), lnode);
                         }
                         else
                         {
@@ -639,7 +639,7 @@ namespace Briteza.Integration.Office
                         lnode.entity.SetIntPropVal(m_IndexKey, nIndex + 1);
                         if (i < (_jnodeRoot.children.Count - 1))
                         {
-                            _jnodeRoot.children.Insert(i + 1, lnode);
+                            _jnodeRoot.children.Insert(i + 1 + jnode.children.IndexOf(lnode), lnode);
                         }
                         else
                         {
