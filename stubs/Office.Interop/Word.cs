@@ -250,6 +250,10 @@ namespace Microsoft.Office.Interop.Word
         public object AddTextEffect(MsoPresetTextEffect PresetTextEffect, string Text, string FontName, float FontSize,
             MsoTriState FontBold, MsoTriState FontItalic, float Left, float Top, ref object Anchor)
         {
+            if (m_doc.Document.body.sectPr == null)
+            {
+                m_doc.Document.body.sectPr = new CT_SectPr { headerReference = new List<CT_HdrFtrRef>(), footerReference = new List<CT_HdrFtrRef>() };
+            }
             new XWPFHeaderFooterPolicy(m_doc).CreateWatermark(Text);
             return null;
         }
