@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using Microsoft.Office.Core;
 using NPOI.OpenXmlFormats.Wordprocessing;
 using NPOI.XWPF.Model;
@@ -246,7 +247,10 @@ namespace Microsoft.Office.Interop.Word
         private readonly XWPFDocument m_doc;
         internal Shapes(XWPFDocument doc) { m_doc = doc; }
 
-        /// <summary>Word's way to a watermark: NPOI's watermark (the text on every page, behind it) takes its place.</summary>
+        /// <summary>
+        /// Word's way to a watermark: the text, as a VML text effect in the font given, fitted to a large
+        /// rotated shape behind the page, put in the default header.
+        /// </summary>
         public object AddTextEffect(MsoPresetTextEffect PresetTextEffect, string Text, string FontName, float FontSize,
             MsoTriState FontBold, MsoTriState FontItalic, float Left, float Top, ref object Anchor)
         {
@@ -254,7 +258,19 @@ namespace Microsoft.Office.Interop.Word
             {
                 m_doc.Document.body.sectPr = new CT_SectPr { headerReference = new List<CT_HdrFtrRef>(), footerReference = new List<CT_HdrFtrRef>() };
             }
-            new XWPFHeaderFooterPolicy(m_doc).CreateWatermark(Text);
+            XWPFHeaderFooterPolicy policy = new XWPFHeaderFooterPolicy(m_doc);
+            XWPFHeader header = policy.GetDefaultHeader() ?? policy.CreateHeader(XWPFHeaderFooterPolicy.DEFAULT);
+            XmlDocument xml = new XmlDocument();
+            xml.LoadXml("<v:shape xmlns:v='urn:schemas-microsoft-com:vml' xmlns:o='urn:schemas-microsoft-com:office:office' o:spt='136' type='#_x0000_t136'"
+                + " fillcolor='silver' stroked='f' style='position:absolute;width:415pt;height:207.5pt;rotation:315;z-index:-251654144;"
+                + "mso-position-horizontal:center;mso-position-horizontal-relative:margin;mso-position-vertical:center;mso-position-vertical-relative:margin'>"
+                + "<v:path textpathok='t'/><v:textpath on='t' fitshape='t'/></v:shape>");
+            XmlElement textPath = (XmlElement)xml.DocumentElement.LastChild;
+            textPath.SetAttribute("string", Text);
+            textPath.SetAttribute("style", string.Format("font-family:\"{0}\";font-size:1pt", FontName));
+            CT_Picture pict = header._getHdrFtr().AddNewP().AddNewR().AddNewPict();
+            pict.Items.Add(xml.DocumentElement);
+            pict.ItemsElementName.Add(ItemsChoiceType9.vml);
             return null;
         }
     }
