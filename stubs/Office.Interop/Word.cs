@@ -61,30 +61,30 @@ namespace Microsoft.Office.Interop.Word
     public class Document
     {
         private readonly Documents m_owner;
-        internal readonly XWPFDocument Doc;
+        private readonly XWPFDocument m_doc;
         private readonly string m_path;
 
         internal Document(Documents owner, XWPFDocument doc, string path)
         {
             m_owner = owner;
-            Doc = doc;
+            m_doc = doc;
             m_path = path;
         }
 
         /// <summary>The document's bookmarks, in the body and its tables; hidden ones (_GoBack, …) left out as Word does.</summary>
         public Bookmarks Bookmarks
         {
-            get { return new Bookmarks(Doc, Paragraphs(Doc.Document.body.Items.OfType<CT_P>(), Doc.Document.body.Items.OfType<CT_Tbl>())); }
+            get { return new Bookmarks(m_doc, Paragraphs(m_doc.Document.body.Items.OfType<CT_P>(), m_doc.Document.body.Items.OfType<CT_Tbl>())); }
         }
 
         /// <summary>One section: the document's own.</summary>
-        public IEnumerable Sections { get { return new[] { new Section(Doc) }; } }
+        public IEnumerable Sections { get { return new[] { new Section(m_doc) }; } }
 
         public void Save()
         {
             using (FileStream stream = File.Create(m_path))
             {
-                Doc.Write(stream);
+                m_doc.Write(stream);
             }
         }
 
@@ -154,7 +154,7 @@ namespace Microsoft.Office.Interop.Word
             }
         }
 
-        internal List<XWPFRun> Runs { get { return Inside.OfType<CT_R>().Select(run => new XWPFRun(run, m_paragraph)).ToList(); } }
+        internal List<XWPFRun> Runs { get { return Inside.OfType<CT_R>().Select(run => new XWPFRun(run, (IRunBody)m_paragraph)).ToList(); } }
 
         /// <summary>Puts one new run in place of what the bookmark held.</summary>
         internal XWPFRun Replace()
@@ -169,7 +169,7 @@ namespace Microsoft.Office.Interop.Word
             int at = Items.IndexOf(m_start) + 1;
             Items.Insert(at, added);
             m_ctParagraph.ItemsElementName.Insert(at, ParagraphItemsChoiceType.r);
-            return new XWPFRun(added, m_paragraph);
+            return new XWPFRun(added, (IRunBody)m_paragraph);
         }
 
         public string Text
