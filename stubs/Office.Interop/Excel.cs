@@ -138,7 +138,7 @@ namespace Microsoft.Office.Interop.Excel
             get { return Index + 1 < m_book.Book.NumberOfSheets ? new Worksheet(m_book, m_book.Book.GetSheetAt(Index + 1)) : null; }
         }
 
-        /// <summary>Cells["B3", missing] is the cell at that address.</summary>
+        /// <summary>Range["B3", missing] is the cell at that address.</summary>
         public Range Range { get { return new Range(this, 0, 0); } }
 
         /// <summary>Cells[row, column] (1-based) is that cell; setting it sets its value.</summary>
@@ -260,7 +260,7 @@ namespace Microsoft.Office.Interop.Excel
         internal void Restyle(Action<ICellStyle> change)
         {
             ICell cell = Cell;
-            ICellStyle style = cell.Sheet.Workbook.CreateCellStyle();
+            ICellStyle style = Book.CreateCellStyle();
             style.CloneStyleFrom(cell.CellStyle);
             change(style);
             cell.CellStyle = style;
@@ -269,9 +269,8 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Gives the cell its own copy of its font, changed (an .xlsx font's colour is not copied: NPOI reads only its index).</summary>
         internal void ReFont(Action<IFont> change)
         {
-            IWorkbook book = Cell.Sheet.Workbook;
-            IFont old = Cell.CellStyle.GetFont(book);
-            IFont font = book.CreateFont();
+            IFont old = Cell.CellStyle.GetFont(Book);
+            IFont font = Book.CreateFont();
             font.FontName = old.FontName;
             font.FontHeight = old.FontHeight;
             font.IsBold = old.IsBold;
