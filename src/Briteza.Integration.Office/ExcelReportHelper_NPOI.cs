@@ -468,7 +468,7 @@ namespace Briteza.Integration.Office
                         objVal = null;
                 }
 
-                objVal = _GetValFormatByDataType(objVal, strDataType, strExtraFlag, strDefaultValue,_iCurRow + _nBeginRow);
+                objVal = _GetValFormatByDataType(objVal, strDataType, strExtraFlag, strDefaultValue, iRow + 1);
 
                 if (System.Convert.ToString(objVal).EndsWith("_公式"))
                 {
