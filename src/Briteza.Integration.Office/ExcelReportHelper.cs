@@ -602,7 +602,7 @@ namespace Briteza.Integration.Office
             }
 
             //填充第一级节点序号，并装入临时队列
-            List<BritezaGraphNode> lstTmpJnode = _jnodeRoot.children;
+            List<BritezaGraphNode> lstTmpJnode = new List<BritezaGraphNode>(_jnodeRoot.children);
             int iTmpGeneration = 0;
             int iTmpLevelIndex = 0;
             for (int i = 0; i < lstTmpJnode.Count; i++)

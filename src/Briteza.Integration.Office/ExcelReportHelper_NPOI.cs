@@ -21,6 +21,7 @@ namespace Briteza.Integration.Office
     {
         private const string m_IndexKey = "*indexKey";
         private static NPOI.SS.UserModel.ICellStyle m_cellStyle = null;
+        private static Dictionary<string, NPOI.SS.UserModel.ICellStyle> m_dicCellStyle = null;   // 本次输出已建的样式：模板样式号_颜色 -> 样式
 
         /// <summary>
         /// Excel输出  
@@ -286,6 +287,7 @@ namespace Briteza.Integration.Office
             bool _bIsExportRoot, IList<BritezaObject> _lstJobjColumnCfg, WaitHelper _waitHelper, string _strLevelIndexPrefix, int _sheetNo)
         {
             var sheetWrite = _workbook.GetSheetAt(_sheetNo - 1);
+            m_dicCellStyle = new Dictionary<string, NPOI.SS.UserModel.ICellStyle>();
 
             BritezaGraphNode britezaGraphRoot = null;
 
@@ -423,7 +425,7 @@ namespace Briteza.Integration.Office
 
             #region 设置值
 
-            GetCellStyle(_jnodeVal, _sheetWrite.Workbook);
+            GetCellStyle(_jnodeVal, _sheetWrite.Workbook, cell.CellStyle);
 
             if (strDislayName.Equals("序号", StringComparison.CurrentCultureIgnoreCase))
             {
@@ -590,6 +592,7 @@ namespace Briteza.Integration.Office
             int nPageIndex = 0;
             if (_jnodeRoot.children.Count == 0)
                 return;
+            _jnodeRoot = new BritezaGraphNode(_jnodeRoot) { children = new List<BritezaGraphNode>(_jnodeRoot.children) };   // 在临时节点上展开，不改动原图
 
             #region 按层级结构计算节点索引
 
@@ -809,7 +812,6 @@ namespace Briteza.Integration.Office
                         object[] objargs = arr.Skip(1).Select(o => o + _iRowIndex).ToArray();
                         _objVal = string.Format(formattedVal,objargs);
                     }
-                    BritezaFormMessage.Show(System.Convert.ToString(_objVal), emMessageType.Info);
                     _objVal = _objVal + "_公式";
                 }
 
@@ -850,15 +852,21 @@ namespace Briteza.Integration.Office
         }
 
         /// <summary>
-        /// 获取当前单元格样式，并且绑定
+        /// 获取当前单元格样式，并且绑定（在单元格原有样式上加颜色，同样的样式只建一次）
         /// </summary>
         /// <param name="_jnodeVal"></param>
         /// <param name="_workbook"></param>
-        static void GetCellStyle(BritezaGraphNode _jnodeVal, NPOI.SS.UserModel.IWorkbook _workbook)
+        /// <param name="_cellStyle">单元格原有样式</param>
+        static void GetCellStyle(BritezaGraphNode _jnodeVal, NPOI.SS.UserModel.IWorkbook _workbook, NPOI.SS.UserModel.ICellStyle _cellStyle)
         {
-            m_cellStyle = _workbook.CreateCellStyle();
-
             int nColor = _jnodeVal.entity.GetIntPropVal("*color");  // 颜色
+            string strKey = _cellStyle.Index + "_" + nColor;
+            if (m_dicCellStyle.TryGetValue(strKey, out m_cellStyle)) return;
+
+            m_cellStyle = _workbook.CreateCellStyle();
+            m_cellStyle.CloneStyleFrom(_cellStyle);
+            m_dicCellStyle.Add(strKey, m_cellStyle);
+
             if (nColor != 0)
             {
                 System.Drawing.Color rowColor = System.Drawing.Color.FromArgb(nColor);
@@ -868,7 +876,7 @@ namespace Briteza.Integration.Office
                 }
                 else if (m_cellStyle is NPOI.HSSF.UserModel.HSSFCellStyle)
                 {
-                    (m_cellStyle as NPOI.HSSF.UserModel.HSSFCellStyle).FillForegroundColor = (_workbook as NPOI.HSSF.UserModel.HSSFWorkbook).GetCustomPalette().FindColor(rowColor.R, rowColor.G, rowColor.B).Indexed; 
+                    (m_cellStyle as NPOI.HSSF.UserModel.HSSFCellStyle).FillForegroundColor = (_workbook as NPOI.HSSF.UserModel.HSSFWorkbook).GetCustomPalette().FindSimilarColor(rowColor.R, rowColor.G, rowColor.B).Indexed; 
                 }
 
                 m_cellStyle.FillPattern = NPOI.SS.UserModel.FillPattern.SolidForeground;

@@ -1,7 +1,11 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Briteza.Base.Global;
 using Briteza.Base.Object;
+using NPOI.HSSF.UserModel;
+using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Xunit;
@@ -33,7 +37,7 @@ namespace Briteza.Integration.Office.Tests
             Assert.Equal(FillPattern.SolidForeground, coloured.FillPattern);
             Assert.Equal(FillPattern.NoFill, sheet.GetRow(2).GetCell(1).CellStyle.FillPattern);
             byte[] rgb = ext == ".xlsx" ? ((XSSFColor)coloured.FillForegroundColorColor).RGB
-                : ((NPOI.HSSF.Util.HSSFColor)coloured.FillForegroundColorColor).GetTriplet().Select(b => (byte)b).ToArray();
+                : ((HSSFColor)coloured.FillForegroundColorColor).GetTriplet().Select(b => (byte)b).ToArray();
             Assert.Equal(new byte[] { 255, 0, 0 }, rgb);
         }
 
@@ -47,12 +51,48 @@ namespace Briteza.Integration.Office.Tests
             string path = TestData.Workbook(".xlsx");
             BritezaObject cfg = TestData.ReportCfg("counterType", counterType, "LevelIndexPrefix", prefix, "IsExportRoot", exportRoot);
 
-            ExcelReportHelper_NPOI.GraphExportExcel(TestData.Graph(), null, path, cfg, null, TestData.Columns());
+            BritezaGraph graph = TestData.Graph();
+
+            ExcelReportHelper_NPOI.GraphExportExcel(graph, null, path, cfg, null, TestData.Columns());
 
             ISheet sheet = TestData.Read(path).GetSheetAt(0);
             Assert.Equal(index, TestData.Texts(sheet, "A", 3, 2 + index.Length));
             Assert.Equal(names, TestData.Texts(sheet, "B", 3, 2 + names.Length));
             Assert.Equal("", TestData.Text(sheet, "B" + (3 + names.Length)));
+            Assert.Equal(new[] { "a", "d" }, graph.roots[0].children.Select(node => node.entity.GetPropVal("name")));
+        }
+
+        [Fact]
+        public void GraphExportExcel_ManyRowsOfANearColour_KeepTheTemplateStyle()
+        {
+            HSSFWorkbook template = new HSSFWorkbook();
+            ICellStyle bordered = template.CreateCellStyle();
+            bordered.BorderBottom = BorderStyle.Thin;
+            template.CreateSheet("Sheet1").CreateRow(2).CreateCell(1).CellStyle = bordered;
+            string path = TestData.Save(template, ".xls");
+            BritezaGraph graph = new BritezaGraph();
+            graph.roots.Add(TestData.Node(TestData.Obj("Project"), null,
+                Enumerable.Range(0, 500).Select(i => TestData.Node(TestData.Obj("Part", "name", "p" + i, "*color", "16646401"), null)).ToArray()));
+
+            ExcelReportHelper_NPOI.GraphExportExcel(graph, null, path, TestData.ReportCfg(), null, TestData.Columns());
+
+            ISheet sheet = TestData.Read(path).GetSheetAt(0);
+            Assert.Equal(new[] { "p0", "p499" }, new[] { "B3", "B502" }.Select(a => TestData.Text(sheet, a)));
+            ICellStyle style = sheet.GetRow(2).GetCell(1).CellStyle;
+            Assert.Equal(BorderStyle.Thin, style.BorderBottom);
+            Assert.Equal(new byte[] { 255, 0, 0 }, ((HSSFColor)style.FillForegroundColorColor).GetTriplet().Select(b => (byte)b));
+        }
+
+        [Fact]
+        public void GraphExportExcel_FormulaColumnNamesItsOwnRowWithoutStopping()
+        {
+            string path = TestData.Workbook(".xlsx");
+            BritezaObject[] columns = { TestData.Obj("", "colName", "H", "DisplayName", "两倍", "propName", "name", "dataType", "公式", "ExtraFlag", "{0}*2_C") };
+
+            Task export = Task.Run(() => ExcelReportHelper_NPOI.GraphExportExcel(TestData.Graph(), null, path, TestData.ReportCfg(), null, columns));
+
+            Assert.True(export.Wait(TimeSpan.FromSeconds(60)), "the export stopped at a message box");
+            Assert.Equal(new[] { "C3*2", "C4*2", "C5*2", "C6*2" }, TestData.Texts(TestData.Read(path).GetSheetAt(0), "H", 3, 6));
         }
 
         [Fact]

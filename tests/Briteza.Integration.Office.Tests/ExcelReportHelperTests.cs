@@ -42,11 +42,14 @@ namespace Briteza.Integration.Office.Tests
             string path = TestData.Workbook(".xlsx");
             BritezaObject cfg = TestData.ReportCfg("counterType", counterType, "LevelIndexPrefix", prefix);
 
-            ExcelReportHelper.GraphExportExcel(TestData.Graph(), null, path, cfg, null, TestData.Columns());
+            BritezaGraph graph = TestData.Graph();
+
+            ExcelReportHelper.GraphExportExcel(graph, null, path, cfg, null, TestData.Columns());
 
             ISheet sheet = TestData.Read(path).GetSheetAt(0);
             Assert.Equal(index, TestData.Texts(sheet, "A", 3, 5));
             Assert.Equal(new[] { "a", "b", "d", "" }, TestData.Texts(sheet, "B", 3, 6));
+            Assert.Equal(new[] { "a", "d" }, graph.roots[0].children.Select(node => node.entity.GetPropVal("name")));
         }
 
         [Fact]
