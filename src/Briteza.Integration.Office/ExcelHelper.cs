@@ -349,6 +349,7 @@ namespace Briteza.Integration.Office
         {
             WaitHelper ff = new WaitHelper();
             m_dictMapEnum = new Dictionary<string, Dictionary<string, string>>();
+            Microsoft.Office.Interop.Excel.Application appExcel = null;
 
             try
             {
@@ -357,7 +358,7 @@ namespace Briteza.Integration.Office
                 ff.SetMin(0);
                 ff.AutoScroll(100, 50);
 
-                Microsoft.Office.Interop.Excel.Application appExcel = new Microsoft.Office.Interop.Excel.Application();
+                appExcel = new Microsoft.Office.Interop.Excel.Application();
                 appExcel.Visible = false;
                 appExcel.DisplayAlerts = false;
 
@@ -446,7 +447,7 @@ namespace Briteza.Integration.Office
                             {
                                 var map = m_dictMapEnum[strInnerPropName];
                                 string val = ((Microsoft.Office.Interop.Excel.Range)sheet.Cells[nRow, nActualColIndex]).Text;
-                                if (!string.IsNullOrEmpty(val))
+                                if (!string.IsNullOrEmpty(val) && map.ContainsKey(val))
                                 {
                                     sheet.Cells[nRow, nActualColIndex] = map[val];
                                 }
@@ -494,6 +495,8 @@ namespace Briteza.Integration.Office
             finally
             {
                 ff.Finish();
+                if (appExcel != null) appExcel.Quit();
+                _KillExcelProcess(appExcel);
             }
         }
 
@@ -592,7 +595,7 @@ namespace Briteza.Integration.Office
                     {
                         var map = m_dictMapEnum[strInnerPropName];
                         string val = ((Microsoft.Office.Interop.Excel.Range)_wSheet.Cells[_rowIndex, nActualColIndex]).Text;
-                        if (!string.IsNullOrEmpty(val))
+                        if (!string.IsNullOrEmpty(val) && map.ContainsKey(val))
                         {                            
                             _wSheet.Cells[_rowIndex, nActualColIndex] =map[val];
                         }
@@ -725,7 +728,8 @@ namespace Briteza.Integration.Office
                                 else if (cell.CellType == CellType.Formula)
                                 {
                                     var evaluator = workBook.GetCreationHelper().CreateFormulaEvaluator();
-                                    cellValue = evaluator.Evaluate(cell).StringValue;
+                                    CellValue formulaValue = evaluator.Evaluate(cell);
+                                    cellValue = formulaValue.CellType == CellType.Numeric ? formulaValue.NumberValue.ToString() : formulaValue.StringValue;
                                 }
                                 else
                                 {
@@ -735,10 +739,12 @@ namespace Briteza.Integration.Office
                                 if (!string.IsNullOrEmpty(cellValue))
                                 {
                                     DataColumn column = new DataColumn(cellValue);
+                                    while (data.Columns.Count < j) data.Columns.Add(new DataColumn());   //无列名的单元格占一列，数据列与单元格号对齐
                                     data.Columns.Add(column);
                                 }
                             }
                         }
+                        while (data.Columns.Count < cellCount) data.Columns.Add(new DataColumn());
                         startRow = sheet.FirstRowNum + 1;
                     }
                     else
@@ -758,7 +764,7 @@ namespace Briteza.Integration.Office
                         if (row == null) continue; //没有数据的行默认是null
 
                         DataRow dataRow = data.NewRow();
-                        for (int j = row.FirstCellNum; j < cellCount; ++j)
+                        for (int j = Math.Max((int)row.FirstCellNum, 0); j < cellCount; ++j)   //没有单元格的行FirstCellNum为-1
                         {
                             //Cell有可能是null 
                             ICell cell = row.GetCell(j);
@@ -783,7 +789,8 @@ namespace Briteza.Integration.Office
                             else if (cell.CellType == CellType.Formula)
                             {
                                 var evaluator = workBook.GetCreationHelper().CreateFormulaEvaluator();
-                                dataRow[j] = evaluator.Evaluate(cell).StringValue;
+                                CellValue formulaValue = evaluator.Evaluate(cell);
+                                dataRow[j] = formulaValue.CellType == CellType.Numeric ? (object)formulaValue.NumberValue : formulaValue.StringValue;
                             }
                             else
                             {
@@ -852,7 +859,7 @@ namespace Briteza.Integration.Office
                     BritezaObject objRow = new BritezaObject();
                     lstResult.Add(objRow);
 
-                    for (int c = row.FirstCellNum; c < nMaxReadCol; ++c)
+                    for (int c = Math.Max((int)row.FirstCellNum, 0); c < nMaxReadCol; ++c)
                     {
                         //Cell有可能是null 
                         ICell cell = row.GetCell(c);

@@ -32,8 +32,10 @@ namespace Briteza.Integration.Office.Tests
         public void ExprotGraph2Excel_WritesConfiguredColumnsIntoANewWorkbook()
         {
             string path = TestData.NewPath(".xlsx");
+            BritezaGraph graph = TestData.Graph();
+            graph.roots[0].children[1].entity.SetPropVal("kind", "C");
 
-            ExcelHelper.ExprotGraph2Excel(path, TestData.Graph(), ExportCfg("0", ""));
+            ExcelHelper.ExprotGraph2Excel(path, graph, ExportCfg("0", ""));
 
             IWorkbook book = TestData.Read(path);
             Assert.Equal(1, book.NumberOfSheets);
@@ -42,7 +44,7 @@ namespace Briteza.Integration.Office.Tests
             Assert.Equal(new[] { "1", "1.1", "1.1.1", "1.1.2", "1.2", "" }, TestData.Texts(sheet, "A", 2, 7));
             Assert.Equal(new[] { "P1", "a", "b", "c", "d" }, TestData.Texts(sheet, "B", 2, 6));
             Assert.Equal(new[] { "0", "2", "3", "0", "5" }, TestData.Texts(sheet, "C", 2, 6));
-            Assert.Equal(new[] { "甲", "甲", "", "", "" }, TestData.Texts(sheet, "D", 2, 6));
+            Assert.Equal(new[] { "甲", "甲", "", "", "C" }, TestData.Texts(sheet, "D", 2, 6));
             Assert.Equal(new[] { "-", "-", "-", "-", "-" }, TestData.Texts(sheet, "E", 2, 6));
             Assert.Equal(CellType.String, sheet.GetRow(1).GetCell(0).CellType);
         }
@@ -57,12 +59,15 @@ namespace Briteza.Integration.Office.Tests
             string templateName = Path.GetFileName(TestData.Save(template, ".xlsx"));
             File.Copy(Path.Combine(TestData.Folder, templateName), Path.Combine(dir, templateName));
             string path = TestData.NewPath(".xlsx");
+            BritezaGraph graph = TestData.Graph();
+            graph.roots[0].entity.SetPropVal("kind", "C");
 
-            ExcelHelper.ExprotGraph2Excel(path, TestData.Graph(), ExportCfg("1", templateName));
+            ExcelHelper.ExprotGraph2Excel(path, graph, ExportCfg("1", templateName));
 
             ISheet sheet = TestData.Read(path).GetSheet("Project-P1");
             Assert.Equal("模板", TestData.Text(sheet, "J10"));
             Assert.Equal(new[] { "名称", "P1", "a" }, TestData.Texts(sheet, "B", 1, 3));
+            Assert.Equal(new[] { "C", "甲" }, TestData.Texts(sheet, "D", 2, 3));
 
             Exception missing = Assert.Throws<Exception>(() => ExcelHelper.ExprotGraph2Excel(path, TestData.Graph(), ExportCfg("1", "none.xlsx")));
             Assert.Contains("模板文件丢失", missing.Message);
@@ -139,6 +144,16 @@ namespace Briteza.Integration.Office.Tests
             row.GetCell(1).CellStyle.DataFormat = book.CreateDataFormat().GetFormat("yyyy-mm-dd");
             row.CreateCell(2).SetCellValue(2.5);
             row.CreateCell(3).SetCellFormula("\"a\"&\"x\"");
+            ISheet shifted = book.CreateSheet("偏移");
+            header = shifted.CreateRow(0);
+            new[] { "名称", "", "数量", "", "" }.Select((name, i) => { header.CreateCell(i + 1).SetCellValue(name); return 0; }).ToList();
+            header.GetCell(2).SetCellType(CellType.Blank);
+            header.GetCell(4).SetCellFormula("1+1");
+            header.GetCell(5).SetCellType(CellType.Blank);
+            shifted.CreateRow(1).Height = 600;
+            row = shifted.CreateRow(2);
+            new[] { "a", "x", "", "e", "f" }.Select((val, i) => { row.CreateCell(i + 1).SetCellValue(val); return 0; }).ToList();
+            row.GetCell(3).SetCellFormula("2*1.25");
             string path = TestData.Save(book, ".xlsx");
 
             DataTable named = ExcelHelper.ExcelToDataTable(path, "", true);
@@ -148,6 +163,11 @@ namespace Briteza.Integration.Office.Tests
             Assert.Equal(new object[] { "a", new DateTime(2026, 12, 11).ToString(), "2.5", "ax" }, named.Rows.Cast<DataRow>().Single().ItemArray);
             Assert.Equal(2, plain.Rows.Count);
             Assert.Equal(new object[] { "名称", "a" }, plain.Rows.Cast<DataRow>().Select(r => r[0]));
+
+            DataRow[] moved = ExcelHelper.ExcelToDataTable(path, "偏移", true).Rows.Cast<DataRow>().ToArray();
+            Assert.All(moved[0].ItemArray, value => Assert.Equal(DBNull.Value, value));
+            Assert.Equal(new object[] { DBNull.Value, "a", "x", "2.5", "e", "f" }, moved[1].ItemArray);
+            Assert.Equal(new[] { "a", "2.5", "e" }, new[] { "名称", "数量", "2" }.Select(name => moved[1][name]));
         }
 
         [Fact]
