@@ -84,14 +84,15 @@ namespace Briteza.Integration.Office.Tests
         }
 
         [Fact]
-        public void GraphExportExcel_FormulaColumnNamesItsOwnRowWithoutStopping()
+        public async Task GraphExportExcel_FormulaColumnNamesItsOwnRowWithoutStopping()
         {
             string path = TestData.Workbook(".xlsx");
             BritezaObject[] columns = { TestData.Obj("", "colName", "H", "DisplayName", "两倍", "propName", "name", "dataType", "公式", "ExtraFlag", "{0}*2_C") };
 
             Task export = Task.Run(() => ExcelReportHelper_NPOI.GraphExportExcel(TestData.Graph(), null, path, TestData.ReportCfg(), null, columns));
 
-            Assert.True(export.Wait(TimeSpan.FromSeconds(60)), "the export stopped at a message box");
+            Assert.True(await Task.WhenAny(export, Task.Delay(TimeSpan.FromSeconds(60))) == export, "the export stopped at a message box");
+            await export;
             Assert.Equal(new[] { "C3*2", "C4*2", "C5*2", "C6*2" }, TestData.Texts(TestData.Read(path).GetSheetAt(0), "H", 3, 6));
         }
 
