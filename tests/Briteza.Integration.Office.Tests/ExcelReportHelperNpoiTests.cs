@@ -37,7 +37,7 @@ namespace Briteza.Integration.Office.Tests
             Assert.Equal(FillPattern.SolidForeground, coloured.FillPattern);
             Assert.Equal(FillPattern.NoFill, sheet.GetRow(2).GetCell(1).CellStyle.FillPattern);
             byte[] rgb = ext == ".xlsx" ? ((XSSFColor)coloured.FillForegroundColorColor).RGB
-                : ((HSSFColor)coloured.FillForegroundColorColor).GetTriplet().Select(b => (byte)b).ToArray();
+                : ((NPOI.HSSF.Util.HSSFColor)coloured.FillForegroundColorColor).GetTriplet().Select(b => (byte)b).ToArray();
             Assert.Equal(new byte[] { 255, 0, 0 }, rgb);
         }
 
@@ -50,7 +50,6 @@ namespace Briteza.Integration.Office.Tests
         {
             string path = TestData.Workbook(".xlsx");
             BritezaObject cfg = TestData.ReportCfg("counterType", counterType, "LevelIndexPrefix", prefix, "IsExportRoot", exportRoot);
-
             BritezaGraph graph = TestData.Graph();
 
             ExcelReportHelper_NPOI.GraphExportExcel(graph, null, path, cfg, null, TestData.Columns());

@@ -41,7 +41,6 @@ namespace Briteza.Integration.Office.Tests
         {
             string path = TestData.Workbook(".xlsx");
             BritezaObject cfg = TestData.ReportCfg("counterType", counterType, "LevelIndexPrefix", prefix);
-
             BritezaGraph graph = TestData.Graph();
 
             ExcelReportHelper.GraphExportExcel(graph, null, path, cfg, null, TestData.Columns());
