@@ -33,16 +33,16 @@ namespace Briteza.Integration.Office
                  * */
             try
             {
-                Dictionary<string, _Font> dicRange = new Dictionary<string, _Font>();
+                Dictionary<string, _Font> dicFont = new Dictionary<string, _Font>();
                 Dictionary<string, _Color> dicColor = new Dictionary<string, _Color>();
-                bool isDoCDataExt = false;
+                bool isDccSigner = false;
                 IList<BritezaObject> lstFileCfg = new List<BritezaObject>();
                 foreach (var item in _lstSignature)
                 {
                     BritezaObject info = new BritezaObject();
                     string namebookmark = item.GetPropVal("NameLocation").ToLower();
                     string timebookmark = item.GetPropVal("TimeLocation").ToLower();
-                    bool useFont = CommonFunction.ConvertToBool(item.GetPropVal("UseTemplateFont"));
+                    bool useTemplateFont = CommonFunction.ConvertToBool(item.GetPropVal("UseTemplateFont"));
                     _Font copyedFont;
                     _Color copyedColor;
                     FontColorHelper.String2FontColor(item.GetPropVal("Font"), out copyedFont, out copyedColor);
@@ -51,7 +51,7 @@ namespace Briteza.Integration.Office
                         string strSignContent = item.GetPropVal("SignContent");
                         if (strSignContent.Equals("DCC"))
                         {
-                            isDoCDataExt = true;
+                            isDccSigner = true;
                             info.SetPropVal("*欧密格水印日期", item.GetPropVal("TimeContent"));
                         }
                         if (item.IsPropDefine("*SignPicturePathFile"))
@@ -62,10 +62,10 @@ namespace Briteza.Integration.Office
                         {
                             info.SetPropVal(namebookmark, item.GetPropVal("SignContent") + "    ");
                         }
-                        if (!useFont && copyedFont != null)
+                        if (!useTemplateFont && copyedFont != null)
                         {
-                            if (!dicRange.ContainsKey(namebookmark))
-                                dicRange.Add(namebookmark, copyedFont);
+                            if (!dicFont.ContainsKey(namebookmark))
+                                dicFont.Add(namebookmark, copyedFont);
                             if (!dicColor.ContainsKey(namebookmark))
                                 dicColor.Add(namebookmark, copyedColor);
                         }
@@ -73,7 +73,7 @@ namespace Briteza.Integration.Office
                     if (!string.IsNullOrEmpty(timebookmark))
                     {
                         info.SetPropVal(timebookmark, item.GetPropVal("TimeContent") + "    ");
-                        if (!useFont && copyedFont != null)
+                        if (!useTemplateFont && copyedFont != null)
                         {
                             if (!dicColor.ContainsKey(timebookmark))
                                 dicColor.Add(timebookmark, copyedColor);
@@ -81,11 +81,11 @@ namespace Briteza.Integration.Office
                     }
                     lstFileCfg.Add(info);
                 }
-                if (isDoCDataExt)
+                if (isDccSigner)
                 {
-                    foreach (var extItem in lstFileCfg)
+                    foreach (var item in lstFileCfg)
                     {
-                        _WriteBookmarkInfo_lanrelio(_strPathFile, extItem, dicRange, dicColor);
+                        _WriteBookmarkInfo_Watermark(_strPathFile, item, dicFont, dicColor);
                     }
                 }
                 else
@@ -93,7 +93,7 @@ namespace Briteza.Integration.Office
                     //创建config信息来存储签名信息
                     foreach (var item in lstFileCfg)
                     {
-                        WriteBookmarkInfo(_strPathFile, item, dicRange, dicColor);
+                        WriteBookmarkInfo(_strPathFile, item, dicFont, dicColor);
                     }
                 }
             }
@@ -140,7 +140,7 @@ namespace Briteza.Integration.Office
                     else if (node.relation != null && string.Equals(strMatchClass, node.relation.lType, StringComparison.CurrentCultureIgnoreCase))
                     {
                         //查找对应的关系信息
-                        if (isMatch = node.relation.IsPropDefine(strMatchProp))
+                        if (node.relation.IsPropDefine(strMatchProp))
                         {
                             isMatch = true;
                             strPropVal = node.relation.GetPropVal(strMatchProp);
@@ -231,7 +231,7 @@ namespace Briteza.Integration.Office
         /// <summary>
         /// describe:DCC签名：写书签信息，并以"*欧密格水印日期"作为文档水印
         /// </summary>
-        private static void _WriteBookmarkInfo_lanrelio(string _strPathFile, BritezaObject _objBookmarkInfo, Dictionary<string, _Font> _dicFont, Dictionary<string, _Color> _dicColor)
+        private static void _WriteBookmarkInfo_Watermark(string _strPathFile, BritezaObject _objBookmarkInfo, Dictionary<string, _Font> _dicFont, Dictionary<string, _Color> _dicColor)
         {
             WriteBookmarkInfo(_strPathFile, _objBookmarkInfo, _dicFont, _dicColor);
             if (!_objBookmarkInfo.IsPropDefine("*欧密格水印日期"))
@@ -284,7 +284,7 @@ namespace Briteza.Integration.Office
             if (File.Exists(_strPathFile) == false)
                 throw new ITMException(-1, string.Format("文件不存在!\r\n{0}", _strPathFile), "");
             Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
-            Microsoft.Office.Interop.Word.Document _WordDoc;
+            Microsoft.Office.Interop.Word.Document wordDoc;
             object path = _strPathFile;
 
             wordApp.Visible = false;
@@ -292,13 +292,13 @@ namespace Briteza.Integration.Office
             _lstSignLocation = null;
             try
             {
-                _WordDoc = wordApp.Documents.Open(ref path, ref missing,
+                wordDoc = wordApp.Documents.Open(ref path, ref missing,
                               ref missing, ref missing, ref missing, ref missing,
                               ref missing, ref missing, ref missing, ref missing,
                               ref missing, ref missing, ref missing, ref missing,
                               ref missing, ref missing);
 
-                _lstSignLocation = _WordDoc.Bookmarks.Cast<Bookmark>().Select(wb => wb.Name).ToList();
+                _lstSignLocation = wordDoc.Bookmarks.Cast<Bookmark>().Select(wb => wb.Name).ToList();
 
                 wordApp.DisplayAlerts = WdAlertLevel.wdAlertsNone;
             }
@@ -308,12 +308,9 @@ namespace Briteza.Integration.Office
             }
             finally
             {
-                object saveopt = Type.Missing;
-                object property = Type.Missing;
-                object route = Type.Missing;
                 if (wordApp.Documents.Count > 0)
-                    wordApp.ActiveDocument.Close(ref saveopt, ref property, ref route);
-                wordApp.Quit(ref route, ref property, ref saveopt);
+                    wordApp.ActiveDocument.Close(ref missing, ref missing, ref missing);
+                wordApp.Quit(ref missing, ref missing, ref missing);
             }
         }
 
