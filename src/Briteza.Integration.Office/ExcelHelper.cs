@@ -139,7 +139,7 @@ namespace Briteza.Integration.Office
                     else if (nodeWriteInfo.relation != null && string.Equals(strMatchClass, nodeWriteInfo.relation.lType, StringComparison.CurrentCultureIgnoreCase))
                     {
                         //并且有匹配的属性
-                        if ((blnIsFindMatch = nodeWriteInfo.relation.IsPropDefine(strMatchProp)))
+                        if (nodeWriteInfo.relation.IsPropDefine(strMatchProp))
                         {
                             blnIsFindMatch = true;
                             strPropVal = nodeWriteInfo.relation.GetPropVal(strMatchProp);
@@ -168,11 +168,9 @@ namespace Briteza.Integration.Office
 
             try
             {
-                IntPtr t = new IntPtr(app.Hwnd);
-                int k = 0;
-                GetWindowThreadProcessId(t, out k);
-                System.Diagnostics.Process p = System.Diagnostics.Process.GetProcessById(k);
-                p.Kill();
+                int nProcessId = 0;
+                GetWindowThreadProcessId(new IntPtr(app.Hwnd), out nProcessId);
+                System.Diagnostics.Process.GetProcessById(nProcessId).Kill();
             }
             catch { }
         }
@@ -319,19 +317,19 @@ namespace Briteza.Integration.Office
             }
         }
 
-        private static void _WriteInfo_TextBox(Worksheet _sheet, ShapeRange _sharpRange, string _strPicPathFileOrCellValue, string _strCellKey, Dictionary<string, System.Drawing.Font> _dicCellFont, Dictionary<string, Color> _dicCellColor)
+        private static void _WriteInfo_TextBox(Worksheet _sheet, ShapeRange _shapeRange, string _strPicPathFileOrCellValue, string _strCellKey, Dictionary<string, System.Drawing.Font> _dicCellFont, Dictionary<string, Color> _dicCellColor)
         {
             if (File.Exists(_strPicPathFileOrCellValue))
             {
-                _sharpRange.Fill.UserPicture(_strPicPathFileOrCellValue);
+                _shapeRange.Fill.UserPicture(_strPicPathFileOrCellValue);
             }
             else
             {
-                _sharpRange.TextFrame2.TextRange[-1, -1].Text = _strPicPathFileOrCellValue;
+                _shapeRange.TextFrame2.TextRange[-1, -1].Text = _strPicPathFileOrCellValue;
                 //有配置颜色字体
                 if (_dicCellFont != null && _dicCellFont.ContainsKey(_strCellKey))
                 {
-                    _sharpRange.TextFrame2.TextRange.Font.Name = _dicCellFont[_strCellKey].Name;
+                    _shapeRange.TextFrame2.TextRange.Font.Name = _dicCellFont[_strCellKey].Name;
                 }
             }
         }
@@ -347,16 +345,16 @@ namespace Briteza.Integration.Office
         /// <param name="_config">配置</param>
         private static void _ExprotExcel(string _strModelPath, string _strPathFile, BritezaGraph _graphResult, KeyValuePair<BritezaObject, IList<BritezaObject>> _config)
         {
-            WaitHelper ff = new WaitHelper();
+            WaitHelper waitHelper = new WaitHelper();
             m_dictMapEnum = new Dictionary<string, Dictionary<string, string>>();
             Microsoft.Office.Interop.Excel.Application appExcel = null;
 
             try
             {
-                ff.ResetMsg("请稍候，正在输出到Excel...");
-                ff.SetMax(100);
-                ff.SetMin(0);
-                ff.AutoScroll(100, 50);
+                waitHelper.ResetMsg("请稍候，正在输出到Excel...");
+                waitHelper.SetMax(100);
+                waitHelper.SetMin(0);
+                waitHelper.AutoScroll(100, 50);
 
                 appExcel = new Microsoft.Office.Interop.Excel.Application();
                 appExcel.Visible = false;
@@ -376,25 +374,22 @@ namespace Briteza.Integration.Office
                 foreach (BritezaGraphNode node in _graphResult.roots)
                 {//一个工作簿代表一个项目
 
-                    ff.ResetMsg(string.Format("请稍候，正在输出到Excel...{0}/{1}", nIndex, _graphResult.roots.Count));
+                    waitHelper.ResetMsg(string.Format("请稍候，正在输出到Excel...{0}/{1}", nIndex, _graphResult.roots.Count));
 
                     Worksheet sheet = book.Sheets[1];
                     sheet.Copy(sheet, Type.Missing);
                     sheet.Name = node.entity.GetKeyString();
 
                     int nHeaderRowIndex = int.Parse(_config.Key.GetPropVal("beginrow"));
-                    Dictionary<string, BritezaObject> dictColumnIndex = new Dictionary<string, BritezaObject>();
-                    _SetExcelColumns(!string.IsNullOrEmpty(_strModelPath), _config, nHeaderRowIndex, ref dictColumnIndex, ref sheet);
+                    Dictionary<string, BritezaObject> dictColumnCfg = new Dictionary<string, BritezaObject>();
+                    _SetExcelColumns(!string.IsNullOrEmpty(_strModelPath), _config, nHeaderRowIndex, ref dictColumnCfg, ref sheet);
 
-                    IList<BritezaGraphNode> lstObj = _graphResult.roots;
-
-                    int nCol = dictColumnIndex.Count;
                     int nRow = nHeaderRowIndex - 1;
 
                     int nRowNoIndex = 1;
 
                     int nColIndex = 0;
-                    foreach (KeyValuePair<string, BritezaObject> pair in dictColumnIndex)
+                    foreach (KeyValuePair<string, BritezaObject> pair in dictColumnCfg)
                     {
                         nColIndex++;
                         sheet.Cells[nRow, nColIndex] = pair.Key;
@@ -402,16 +397,14 @@ namespace Briteza.Integration.Office
                     nRow++;
 
                     //根节点事实上实体就一个，关系集合一个，但这里主要是防止要导出的图没有大图的情况
-                    foreach (BritezaGraphNode obj in lstObj)
+                    foreach (BritezaGraphNode obj in _graphResult.roots)
                     {
                         int nActualColIndex = 0;
 
-                        foreach (KeyValuePair<string, BritezaObject> pair in dictColumnIndex)
+                        foreach (KeyValuePair<string, BritezaObject> pair in dictColumnCfg)
                         {
                             nActualColIndex++;
 
-                            //列名
-                            string strPropDispName = pair.Key;
                             BritezaObject objCfg = pair.Value;
 
                             string strInnerPropName = objCfg.GetPropVal("innername").Trim().ToLower();
@@ -457,7 +450,7 @@ namespace Briteza.Integration.Office
                         nRow++;
 
                         //当前项目递归各节点
-                        _RecursiveDataRow("'" + nRowNoIndex.ToString(), obj, dictColumnIndex, nHeaderRowIndex, ref sheet, ref nRow);
+                        _RecursiveDataRow("'" + nRowNoIndex.ToString(), obj, dictColumnCfg, nHeaderRowIndex, ref sheet, ref nRow);
 
                         nRowNoIndex++;
                     }
@@ -468,7 +461,7 @@ namespace Briteza.Integration.Office
                     break;
                 }
 
-                ff.Finish();
+                waitHelper.Finish();
 
                 if (book.Sheets.Count > 1)
                 {
@@ -494,7 +487,7 @@ namespace Briteza.Integration.Office
             }
             finally
             {
-                ff.Finish();
+                waitHelper.Finish();
                 if (appExcel != null) appExcel.Quit();
                 _KillExcelProcess(appExcel);
             }
@@ -553,7 +546,6 @@ namespace Briteza.Integration.Office
 
             //本层节点里的各个序号
             int nRowNoInner_Relative = 1;
-            int nColCount = _dictColumnCfg.Count;
 
             foreach (BritezaGraphNode obj in _node.children)
             {
@@ -562,8 +554,6 @@ namespace Briteza.Integration.Office
                 {
                     nActualColIndex++;
 
-                    //列名
-                    string strPropDispName = pair.Key;
                     BritezaObject objCfg = pair.Value;
 
                     string strInnerPropName = objCfg.GetPropVal("innername").Trim().ToLower();
@@ -931,7 +921,7 @@ namespace Briteza.Integration.Office
         }
         #endregion 导出Data
 
-        #region 获取XYZ信息
+        #region 抽取通用信息
         public static void ExtractCommonInfo(string _strPathFile, IList<BritezaObject> _lstExtractCfg, out BritezaObject _objPropInfo, out BritezaLink _linkPropInfo)
         {
             _objPropInfo = new BritezaObject();
