@@ -245,18 +245,17 @@ namespace Briteza.Integration.Office
             }
             Worksheet sheetWrite = _workbook.Sheets[_sheetNo] as Worksheet;
 
-            int iCol = _nBeginRow - 1;
+            int iRow = _nBeginRow - 1;
             foreach (BritezaObject itemCfg in _lstJobjColumnCfg)
             {
-                string rowValue = itemCfg.GetPropVal("colName").Trim();
-                string rowValue02 = itemCfg.GetPropVal("DisplayName").Trim();
-                string strpropName = itemCfg.GetPropVal("propName").Trim();
-                if (string.IsNullOrEmpty(rowValue) || string.IsNullOrEmpty(rowValue02))
+                string strColName = itemCfg.GetPropVal("colName").Trim();
+                string strDisplayName = itemCfg.GetPropVal("DisplayName").Trim();
+                if (string.IsNullOrEmpty(strColName) || string.IsNullOrEmpty(strDisplayName))
                 {
                     continue;
                 }
-                string range = string.Format("{0}{1}", rowValue, iCol);
-                sheetWrite.Range[range, Type.Missing].set_Value(Type.Missing, rowValue02);
+                string range = string.Format("{0}{1}", strColName, iRow);
+                sheetWrite.Range[range, Type.Missing].set_Value(Type.Missing, strDisplayName);
             }
         }
 
@@ -292,7 +291,7 @@ namespace Briteza.Integration.Office
 
             if (_nPageRows > 0 && lstJnode.Count > _nPageRows)
             {
-                double count = ((double)lstJnode.Count) / ((double)_nPageRows);
+                double count = ((double)lstJnode.Count) / _nPageRows;
                 int extendedCount = ((int)Math.Ceiling(count)) - 1;//扩展比前表块数
                 for (int i = 0; i < extendedCount; i++)
                 {
@@ -386,7 +385,7 @@ namespace Briteza.Integration.Office
         /// <summary>
         /// 输出单元格
         /// </summary>
-        /// <param name="workbook1sheet1"></param>
+        /// <param name="_sheetWrite"></param>
         /// <param name="_nBeginRow"></param>
         /// <param name="_iCurRow"></param>
         /// <param name="_nPageStartRow"></param>
@@ -408,7 +407,7 @@ namespace Briteza.Integration.Office
             bool isSearchParent = CommonFunction.ConvertToBool(isParent);
 
             //取值相关（取图形中的值，并输出）
-            string range = string.Format("{0}{1}", colName, (_iCurRow + _nBeginRow) + "");
+            string range = string.Format("{0}{1}", colName, _iCurRow + _nBeginRow);
             Range rangeCell = _sheetWrite.Range[range, Type.Missing];
 
             //设置表格颜色
@@ -989,18 +988,17 @@ namespace Briteza.Integration.Office
             }
             Worksheet sheetWrite = _workbook.Sheets[1] as Worksheet;
 
-            int iCol = _nBeginRow - 1;
+            int iRow = _nBeginRow - 1;
             foreach (BritezaObject itemCfg in _lstJobjColumnCfg)
             {
-                string rowValue = itemCfg.GetPropVal("colName").Trim();
-                string rowValue02 = itemCfg.GetPropVal("DisplayName").Trim();
-                string strpropName = itemCfg.GetPropVal("propName").Trim();
-                if (string.IsNullOrEmpty(rowValue) || string.IsNullOrEmpty(rowValue02))
+                string strColName = itemCfg.GetPropVal("colName").Trim();
+                string strDisplayName = itemCfg.GetPropVal("DisplayName").Trim();
+                if (string.IsNullOrEmpty(strColName) || string.IsNullOrEmpty(strDisplayName))
                 {
                     continue;
                 }
-                string range = string.Format("{0}{1}", rowValue, iCol);
-                sheetWrite.Range[range, Type.Missing].set_Value(Type.Missing, rowValue02);
+                string range = string.Format("{0}{1}", strColName, iRow);
+                sheetWrite.Range[range, Type.Missing].set_Value(Type.Missing, strDisplayName);
             }
         }
 
@@ -1023,7 +1021,7 @@ namespace Briteza.Integration.Office
 
             if (_nPageRows > 0 && lstJnode.Count > _nPageRows)
             {
-                double count = ((double)lstJnode.Count) / ((double)_nPageRows);
+                double count = ((double)lstJnode.Count) / _nPageRows;
                 int extendCount = ((int)Math.Ceiling(count)) - 1;//扩展比前表块数
                 for (int i = 0; i < extendCount; i++)
                 {
@@ -1101,7 +1099,7 @@ namespace Briteza.Integration.Office
         /// <summary>
         /// 输出单元格
         /// </summary>
-        /// <param name="workbook1sheet1"></param>
+        /// <param name="_sheetWrite"></param>
         /// <param name="_nBeginRow"></param>
         /// <param name="_iCurRow"></param>
         /// <param name="_nPageStartRow"></param>
@@ -1120,7 +1118,7 @@ namespace Briteza.Integration.Office
             bool isSearchParent = CommonFunction.ConvertToBool(isParent);
 
             //取值相关（取图形中的值，并输出）
-            string range = string.Format("{0}{1}", colName, (_iCurRow + _nBeginRow) + "");
+            string range = string.Format("{0}{1}", colName, _iCurRow + _nBeginRow);
             Range rangeCell = _sheetWrite.Range[range, Type.Missing];
 
             //设置表格颜色
