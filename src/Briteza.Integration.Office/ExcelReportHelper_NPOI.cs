@@ -256,10 +256,9 @@ namespace Briteza.Integration.Office
             foreach (var jobjItemCfg in _lstJobjColumnCfg)
             {
                 string strColName = jobjItemCfg.GetPropVal("colName").Trim();
-                string strDislayName = jobjItemCfg.GetPropVal("DisplayName").Trim();
-                string strPropName = jobjItemCfg.GetPropVal("propName").Trim();
+                string strDisplayName = jobjItemCfg.GetPropVal("DisplayName").Trim();
 
-                if (string.IsNullOrEmpty(strColName) || string.IsNullOrEmpty(strDislayName))
+                if (string.IsNullOrEmpty(strColName) || string.IsNullOrEmpty(strDisplayName))
                     continue;
 
                 int iCol = Letter2Number(strColName) - 1;
@@ -267,7 +266,7 @@ namespace Briteza.Integration.Office
                 if (sheetWrite.GetRow(nBegin) == null) sheetWrite.CreateRow(nBegin);
                 if (sheetWrite.GetRow(nBegin).GetCell(iCol) == null) sheetWrite.GetRow(nBegin).CreateCell(iCol);
 
-                sheetWrite.GetRow(nBegin).GetCell(iCol).SetCellValue(strDislayName);
+                sheetWrite.GetRow(nBegin).GetCell(iCol).SetCellValue(strDisplayName);
             }
         }
 
@@ -310,31 +309,28 @@ namespace Briteza.Integration.Office
             {
                 if (lstJnode.Count > _nPageRows)
                 {
-                    double Divider = (double)lstJnode.Count / (double)_nPageRows;
+                    double count = (double)lstJnode.Count / _nPageRows;
 
-                    var rept = (int)Math.Ceiling(Divider) - 1;
+                    var extendedCount = (int)Math.Ceiling(count) - 1;
 
-                    for(int i = 0; i < rept; i++){
+                    for(int i = 0; i < extendedCount; i++){
                         var sheetCopy = sheetWrite.CopySheet(string.Format("{0} ({1})", sheetWrite.SheetName, i + 2));
                         lstSheet.Add(sheetCopy);
                     }
                 }
             }
-            var currentSheet = sheetWrite;
-
             switch (_nCounterType)
             {
                 case 0:
-                    _InputDataCounterAsAddition(currentSheet, _nBeginRow, _nPageRows, lstJnode, _lstJobjColumnCfg, ref lstSheet, _waitHelper, _nCounterType);
+                    _InputDataCounterAsAddition(sheetWrite, _nBeginRow, _nPageRows, lstJnode, _lstJobjColumnCfg, ref lstSheet, _waitHelper, _nCounterType);
                     break;
                 case 1:
-                    _InputDataCounterAsTree(currentSheet, _nBeginRow, _nPageRows, britezaGraphRoot, _lstJobjColumnCfg, ref lstSheet, _waitHelper, _nCounterType);
+                    _InputDataCounterAsTree(sheetWrite, _nBeginRow, _nPageRows, britezaGraphRoot, _lstJobjColumnCfg, ref lstSheet, _waitHelper, _nCounterType);
                     break;
                 case 2:
-                    _InputDataCounterAsLevel(currentSheet, _nBeginRow, _nPageRows, britezaGraphRoot, _lstJobjColumnCfg, ref lstSheet, _waitHelper, _nCounterType, _strLevelIndexPrefix);
+                    _InputDataCounterAsLevel(sheetWrite, _nBeginRow, _nPageRows, britezaGraphRoot, _lstJobjColumnCfg, ref lstSheet, _waitHelper, _nCounterType, _strLevelIndexPrefix);
                     break;
             }
-            currentSheet.ForceFormulaRecalculation = true;
             sheetWrite.ForceFormulaRecalculation = true;
 
         }
@@ -407,7 +403,7 @@ namespace Briteza.Integration.Office
         {
             string strColName = _itemCfg.GetPropVal("colName").Trim(); // 列名
             string strPropName = _itemCfg.GetPropVal("propName").Trim(); // 特性值名
-            string strDislayName = _itemCfg.GetPropVal("DisplayName").Trim();
+            string strDisplayName = _itemCfg.GetPropVal("DisplayName").Trim();
             string strDataType = _itemCfg.GetPropVal("dataType").Trim();    // 数据类型
             string strExtraFlag = _itemCfg.GetPropVal("ExtraFlag").Trim();  //其他标识，包括字典标识、日期格式化标识等
             string strDefaultValue = _itemCfg.GetPropVal("DefaultValue").Trim();    //值为空时的默认值
@@ -427,7 +423,7 @@ namespace Briteza.Integration.Office
 
             GetCellStyle(_jnodeVal, _sheetWrite.Workbook, cell.CellStyle);
 
-            if (strDislayName.Equals("序号", StringComparison.CurrentCultureIgnoreCase))
+            if (strDisplayName.Equals("序号", StringComparison.CurrentCultureIgnoreCase))
             {
                 switch (_nCounterType)
                 {
@@ -843,7 +839,7 @@ namespace Briteza.Integration.Office
                 {
                     if (strTemp[i] >= 'A' && strTemp[i] <= 'Z')
                     {
-                        num += ((int)strTemp[i] - 65 + 1) * (int)Math.Pow(26, (strTemp.Length - 1 - i));
+                        num += (strTemp[i] - 'A' + 1) * (int)Math.Pow(26, (strTemp.Length - 1 - i));
                     }
                 }
             }
