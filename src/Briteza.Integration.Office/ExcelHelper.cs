@@ -629,20 +629,20 @@ namespace Briteza.Integration.Office
         /// <returns></returns>
         public static int Letter2Number(string _strName)
         {
-            string colCharts = System.Text.RegularExpressions.Regex.Replace(_strName, "[0-9]", "", RegexOptions.IgnoreCase);
+            string colChars = System.Text.RegularExpressions.Regex.Replace(_strName, "[0-9]", "", RegexOptions.IgnoreCase);
             int colIndex = 0;
-            if (colCharts.Length == 0)
+            if (colChars.Length == 0)
             {
                 int.TryParse(_strName, out colIndex);
                 return colIndex;
             }
-            colCharts = colCharts.ToUpper();
+            colChars = colChars.ToUpper();
             //26进制转10进制
-            for (int i = 0; i < colCharts.Length; i++)
+            for (int i = 0; i < colChars.Length; i++)
             {
-                if (colCharts[i] >= 'A' && colCharts[i] <= 'Z')
+                if (colChars[i] >= 'A' && colChars[i] <= 'Z')
                 {
-                    colIndex += (colCharts[i] - 'A' + 1) * (int)Math.Pow(26, colCharts.Length - 1 - i);
+                    colIndex += (colChars[i] - 'A' + 1) * (int)Math.Pow(26, colChars.Length - 1 - i);
                 }
             }
             return colIndex;
